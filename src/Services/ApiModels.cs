@@ -1,0 +1,8 @@
+namespace MT4Platform.Mobile.Services;
+
+/// <summary>
+/// Token result returned by the server, with the access token's expiry.
+/// </summary>
+public sealed record TokenResponse(string AccessToken, string RefreshToken, DateTime ExpiresAt);
+
+public sealed record GeneratedPasswordResult(string Password);
