@@ -48,7 +48,7 @@ public class BiometricService
         return true;
     }
 
-    public async Task<(long login, string password)?> TryUnlockAsync()
+    public async Task<(long Login, string Password)?> TryUnlockAsync()
     {
         if (!await IsAvailableAsync()) return null;
         var loginRaw = await SecureStorage.GetAsync(CredKey + "_login");

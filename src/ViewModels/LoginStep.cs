@@ -1,0 +1,3 @@
+namespace MT4Platform.Mobile.ViewModels;
+
+public enum LoginStep { Brokers, Servers, Credentials }
