@@ -12,7 +12,7 @@ public partial class LoginViewModel : ObservableObject
 {
     private readonly ApiService _api;
     private readonly BiometricService _bio;
-    private const string DiscoveryHost = "https://api.tradinghub.example";
+    private static string DiscoveryHost => Preferences.Default.Get("discovery_host", "https://api.tradinghub.example");
 
     [ObservableProperty] private LoginStep _step = LoginStep.Brokers;
     [ObservableProperty] private string _errorMessage = "";
