@@ -49,6 +49,7 @@ public partial class DashboardViewModel : ObservableObject
         _signalR.OrderClosed += OnOrderClosed;
         // A deleted order is removed and alerted the same way as a closed one.
         _signalR.OrderDeleted += OnOrderClosed;
+        _signalR.TradeError += msg => MainThread.BeginInvokeOnMainThread(() => StatusText = msg);
         _signalR.ConnectionChanged += c => MainThread.BeginInvokeOnMainThread(() =>
         {
             IsConnected = c;
@@ -227,6 +228,13 @@ public partial class DashboardViewModel : ObservableObject
         var q = string.IsNullOrEmpty(symbol) ? "" : "?symbol=" + Uri.EscapeDataString(symbol);
         await Shell.Current.GoToAsync("orderentry" + q);
     }
+
+    [RelayCommand]
+    private async Task ModifyOrder(Order order) =>
+        await Shell.Current.GoToAsync("modifyorder", new Dictionary<string, object> { ["order"] = order });
+
+    [RelayCommand]
+    private async Task OpenSettings() => await Shell.Current.GoToAsync("settings");
 
     [RelayCommand]
     private async Task OpenChart(string symbol)
