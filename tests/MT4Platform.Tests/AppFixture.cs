@@ -90,6 +90,7 @@ public sealed class AppFixture : IAsyncLifetime
     {
         if (!Location.StartsWith("//dashboard") || !Api.HasToken)
         {
+            await Until(() => CurrentPage?.BindingContext is LoginViewModel { Brokers.Count: > 0 });
             var vm = (LoginViewModel)CurrentPage.BindingContext;
             await Ui(async () =>
             {
