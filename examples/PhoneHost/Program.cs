@@ -44,6 +44,7 @@ phone.Prompt = async (_, a) =>
 CrossFingerprint.Current.Answer = async r => Yes(await Ask($"[biometric] {r.Title}: {r.Reason} — finger accepted (yes/no)?"));
 LocalNotificationCenter.Current.Notified += n => Console.WriteLine($"[notification] {n.Title}: {n.Description}");
 Popup.Opened += _ => Console.WriteLine("[popup]");
+Microsoft.Maui.Controls.Xaml.Diagnostics.BindingDiagnostics.BindingFailed += (_, e) => Console.WriteLine($"[binding error] {e.Message}");
 
 phone.Start(MauiProgram.CreateMauiApp());
 
