@@ -4,6 +4,7 @@ using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using MT4Platform.Mobile.Models;
+using MT4Platform.Mobile.Services;
 using MT4Platform.Mobile.ViewModels;
 using MT4Platform.Mobile.Views;
 using Plugin.LocalNotification;
@@ -146,6 +147,10 @@ public class TradingTests(AppFixture app)
         try { await app.Ui(() => Vm.CloseOrderCommand.ExecuteAsync(app.Ui(() => Vm.OpenOrders.First(o => o.Ticket == order.Ticket)))); }
         finally { Popup.Opened -= All; }
         await app.Until(() => Vm.OpenOrders.All(o => o.Ticket != order.Ticket));
+
+        // A refused close shows the server's message.
+        await app.Get<SignalRService>().CloseOrderAsync(order.Ticket, 1);
+        await app.Until(() => Vm.StatusText == $"Unknown ticket #{order.Ticket}");
     }
 
     [Fact] // job 11
@@ -172,7 +177,7 @@ public class TradingTests(AppFixture app)
     {
         await app.ReadyAsync();
         var page = await app.TabAsync("Account");
-        var (texts, account, pnl) = app.Ui(() => (page.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).ToList(), Vm.Account, Vm.TotalPnlStr));
+        var (texts, account, pnl, status) = app.Ui(() => (page.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).ToList(), Vm.Account, Vm.TotalPnlStr, Vm.StatusText));
         Assert.Contains("Demo Trader", texts);
         Assert.Contains("Account #2", texts);
         Assert.Contains("1:100", texts);
@@ -180,7 +185,8 @@ public class TradingTests(AppFixture app)
         Assert.Contains(account.EquityStr, texts);
         Assert.Contains(account.FreeMarginStr, texts);
         Assert.Contains(pnl, texts);
-        Assert.Contains("Connected", texts);
+        Assert.Contains(status, texts);
+        Assert.True(Vm.IsConnected);
         try
         {
             await app.Ui(() => Vm.LogoutCommand.ExecuteAsync(null));
