@@ -33,9 +33,14 @@ Task<string> Ask(string question)
     return tcs.Task;
 }
 bool Yes(string line) => line.Trim().StartsWith('y');
-phone.Alert = async (_, a) => a.Accept == null
-    ? !string.IsNullOrEmpty(await Ask($"[alert] {a.Title}: {a.Message} (any line closes)")) && false
-    : Yes(await Ask($"[alert] {a.Title}: {a.Message} — yes ({a.Accept}) or no ({a.Cancel})?"));
+phone.Alert = async (_, a) =>
+{
+    // An alert with one button only closes.
+    var line = await Ask(a.Accept == null
+        ? $"[alert] {a.Title}: {a.Message} (any line closes)"
+        : $"[alert] {a.Title}: {a.Message} — yes ({a.Accept}) or no ({a.Cancel})?");
+    return a.Accept != null && Yes(line);
+};
 phone.Prompt = async (_, a) =>
 {
     var text = await Ask($"[prompt] {a.Title}: {a.Message} [{a.InitialValue}] — type the text, an empty line cancels");
