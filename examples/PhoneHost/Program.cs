@@ -117,7 +117,10 @@ void Tap(string args)
     var p = args.Split(' ');
     var n = p.Length > 1 && int.TryParse(p[^1], out var k) ? k : 1;
     var text = n > 1 || (p.Length > 1 && int.TryParse(p[^1], out _)) ? string.Join(' ', p[..^1]) : args;
-    var found = taps.Where(t => t.Text.Contains(text, StringComparison.OrdinalIgnoreCase)).ToList();
+    // Whole-text matches come before partial ones.
+    var found = taps.Where(t => t.Text.Equals(text, StringComparison.OrdinalIgnoreCase))
+        .Concat(taps.Where(t => !t.Text.Equals(text, StringComparison.OrdinalIgnoreCase) && t.Text.Contains(text, StringComparison.OrdinalIgnoreCase)))
+        .ToList();
     if (found.Count < n) throw new InvalidOperationException($"nothing to tap named '{text}'");
     phone.Run(found[n - 1].Tap);
 }
