@@ -80,7 +80,7 @@ while (Console.ReadLine() is { } line)
                 case "tap": Tap(rest); break;
                 case "type": phone.Run(() => ((Entry)Control(rest, out var text)).Text = text); break;
                 case "pick": phone.Run(() => Pick((Picker)Control(rest, out var item), item)); break;
-                case "check": phone.Run(() => { var c = (CheckBox)Control(rest + " x", out _); c.IsChecked = !c.IsChecked; }); break;
+                case "check": phone.Run(() => { var c = (CheckBox)Control(rest, out _); c.IsChecked = !c.IsChecked; }); break;
                 case "date": phone.Run(() => ((DatePicker)Control(rest, out var d)).Date = DateTime.Parse(d)); break;
                 case "tab": phone.Run(() => GoToTab(rest)); break;
                 case "back": phone.Run(() => { if (Popup.Current is { } p) p.Close(); else _ = Shell.Current.GoToAsync(".."); }); break;
@@ -114,9 +114,9 @@ void Pick(Picker picker, string item)
 
 void Tap(string args)
 {
+    // A number after the text picks the Nth match.
     var p = args.Split(' ');
-    var n = p.Length > 1 && int.TryParse(p[^1], out var k) ? k : 1;
-    var text = n > 1 || (p.Length > 1 && int.TryParse(p[^1], out _)) ? string.Join(' ', p[..^1]) : args;
+    var (text, n) = p.Length > 1 && int.TryParse(p[^1], out var k) ? (string.Join(' ', p[..^1]), k) : (args, 1);
     // Whole-text matches come before partial ones.
     var found = taps.Where(t => t.Text.Equals(text, StringComparison.OrdinalIgnoreCase))
         .Concat(taps.Where(t => !t.Text.Equals(text, StringComparison.OrdinalIgnoreCase) && t.Text.Contains(text, StringComparison.OrdinalIgnoreCase)))

@@ -452,9 +452,8 @@ public static class BackendApp
                 var trades = a.History.OrderBy(o => o.CloseTime).ToList();
                 var r = Report.Compute<Report>(trades.Select(state.Closed), a.InitialDeposit);
                 var months = trades.GroupBy(o => o.CloseTime!.Value.ToString("yyyy-MM")).Select(g => g.Sum(o => o.Profit)).ToList();
-                double equity = a.InitialDeposit;
-                var curve = new List<object> { new { time = trades.FirstOrDefault()?.OpenTime ?? DateTime.UtcNow, index = 100.0 } };
-                foreach (var o in trades) curve.Add(new { time = o.CloseTime!.Value, index = Math.Round((equity += o.Profit) / a.InitialDeposit * 100, 2) });
+                // The report's equity curve as an index that starts at 100.
+                var curve = r.EquityCurve.Select(p => new { time = p.Time, index = Math.Round(p.Equity / a.InitialDeposit * 100, 2) });
                 var ledger = JsonSerializer.Serialize(trades.Select(o => new { o.Ticket, o.Symbol, o.Type, o.Lots, o.OpenPrice, o.ClosePrice, o.Profit, o.CloseTime }));
                 var verified = state.Listings.Any(l => l.OwnerLogin == login);
                 return Results.Ok(new

@@ -31,7 +31,7 @@ public class Report
         var trades = source.OrderBy(t => t.Time).ToList();
         var r = new T();
         double equity = startBalance, peak = startBalance, maxDd = 0;
-        var curve = new List<EquityPoint> { new(trades.FirstOrDefault()?.Time.ToString("o") ?? "", startBalance) };
+        var curve = new List<EquityPoint> { new((trades.FirstOrDefault()?.Time ?? DateTime.UtcNow).ToString("o"), startBalance) };
         foreach (var t in trades)
         {
             equity += t.Profit;
