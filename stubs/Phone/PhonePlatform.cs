@@ -81,10 +81,10 @@ public sealed class PhonePlatform
                 item.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(ShellItem.CurrentItem)) ShowCurrent(shell); };
             ShowCurrent(shell);
         }
+        // A launch creates and activates the window; Resumed is only for a return from the background.
         var w = (IWindow)Window;
         w.Created();
         w.Activated();
-        w.Resumed();
         return Window;
     });
 

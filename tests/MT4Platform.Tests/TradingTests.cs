@@ -57,10 +57,13 @@ public class TradingTests(AppFixture app)
         string Html() => (web.Source as HtmlWebViewSource)?.Html ?? "";
         await app.Until(() => Html().Contains("const bars = [{time:"));
 
-        app.Ui(() => vm.SetTfCommand.Execute("M5"));
+        // One switch at a time: each starts a reload, and reloads are not ordered.
         app.Ui(() => vm.SelectedSymbol = "XAUUSD");
+        await app.Until(() => Html().Contains("open:23"));
+        var h1 = app.Ui(Html);
+        app.Ui(() => vm.SetTfCommand.Execute("M5"));
         Assert.Equal("XAUUSD M5", vm.Title);
-        await app.Until(() => Html().Contains("{time:") && Html().Contains("open:23"));
+        await app.Until(() => Html() != h1 && Html().Contains("open:23"));
         await app.Until(() => vm.BidStr != "—" && vm.AskStr != "—");
 
         try
