@@ -83,10 +83,11 @@ while (Console.ReadLine() is { } line)
                 case "check": phone.Run(() => { var c = (CheckBox)Control(rest, out _); c.IsChecked = !c.IsChecked; }); break;
                 case "date": phone.Run(() => ((DatePicker)Control(rest, out var d)).Date = DateTime.Parse(d)); break;
                 case "tab": phone.Run(() => GoToTab(rest)); break;
+                case "pull": phone.Run(Pull); break;
                 case "back": phone.Run(() => { if (Popup.Current is { } p) p.Close(); else _ = Shell.Current.GoToAsync(".."); }); break;
                 case "sleep": phone.Sleep(); break;
                 case "resume": phone.Resume(); break;
-                default: Console.WriteLine("commands: tap TEXT [N] | type N TEXT | pick N ITEM | check N | date N yyyy-MM-dd | tab TITLE | back | sleep | resume | show | quit"); continue;
+                default: Console.WriteLine("commands: tap TEXT [N] | type N TEXT | pick N ITEM | check N | date N yyyy-MM-dd | tab TITLE | pull | back | sleep | resume | show | quit"); continue;
             }
         }
         catch (Exception ex) { Console.WriteLine("! " + ex.Message); }
@@ -129,6 +130,13 @@ void GoToTab(string title)
 {
     var bar = Shell.Current.CurrentItem;
     ((IShellItemController)bar).ProposeSection(bar.Items.First(t => (t.Title ?? "").Contains(title, StringComparison.OrdinalIgnoreCase)));
+}
+
+// A finger's pull: the refresh view on the screen starts refreshing and runs its command.
+void Pull()
+{
+    var refresh = Shell.Current.CurrentPage?.GetVisualTreeDescendants().OfType<RefreshView>().FirstOrDefault();
+    (refresh ?? throw new InvalidOperationException("nothing to pull on this screen")).IsRefreshing = true;
 }
 
 void Show() => Console.Write(phone.Run(Render));

@@ -21,7 +21,7 @@ public class FeatureTests(AppFixture app)
     {
         var vm = await TabVm<NewsViewModel>("News");
         await app.Until(() => vm.Items.Count == 5);
-        Assert.Equal(vm.Items.OrderByDescending(n => n.PublishedAt), vm.Items);
+        app.Ui(() => Assert.Equal(vm.Items.OrderByDescending(n => n.PublishedAt), vm.Items));
         app.Ui(() => vm.Items.Clear());
         await app.Ui(() => vm.RefreshCommand.ExecuteAsync(null));
         await app.Until(() => vm.Items.Count == 5);
@@ -40,7 +40,7 @@ public class FeatureTests(AppFixture app)
         vm.NewPrice = "1.05";
         await app.Ui(() => vm.AddCommand.ExecuteAsync(null));
         await app.Until(() => vm.Items.Any(a => a is { Symbol: "EURUSD", Direction: "Below", TriggerPrice: 1.05 }));
-        var id = vm.Items.First(a => a.TriggerPrice == 1.05).Id;
+        var id = app.Ui(() => vm.Items.First(a => a.TriggerPrice == 1.05)).Id;
         await app.Ui(() => vm.DeleteCommand.ExecuteAsync(id));
         await app.Until(() => vm.Items.All(a => a.Id != id));
     }
@@ -74,7 +74,7 @@ public class FeatureTests(AppFixture app)
         await app.Until(() => app.Dashboard.OpenOrders.All(o => o.Ticket != order.Ticket));
         await app.Ui(() => vm.LoadCommand.ExecuteAsync(null));
         await app.Until(() => vm.HasReport && Trades() == trades + 1);
-        Assert.Contains(vm.BySymbol, s => s.Symbol == "USDJPY");
+        app.Ui(() => Assert.Contains(vm.BySymbol, s => s.Symbol == "USDJPY"));
     }
 
     [Fact] // job 17
@@ -90,7 +90,7 @@ public class FeatureTests(AppFixture app)
             await app.Until(() => vm.HasResult);
             Assert.Equal("", vm.ErrorMessage);
             Assert.StartsWith("10,000.00 → ", vm.ResultSummary);
-            Assert.Equal(["Net Profit", "Win Rate", "Trades", "Max DD", "Sharpe", "Profit Factor"], vm.Kpis.Select(k => k.Label));
+            app.Ui(() => Assert.Equal(["Net Profit", "Win Rate", "Trades", "Max DD", "Sharpe", "Profit Factor"], vm.Kpis.Select(k => k.Label)));
             Assert.Equal(int.Parse(vm.Kpis[2].Value) + 1, vm.EquityCurve.Values.Length);
         }
     }
@@ -100,10 +100,13 @@ public class FeatureTests(AppFixture app)
     {
         var vm = await TabVm<DiscoveryViewModel>("Discover");
         await app.Until(() => vm.Calendar.Count > 0);
-        Assert.Equal(["AUD", "CAD", "CHF", "EUR", "GBP", "JPY", "NZD", "USD"], vm.Strength.Select(s => s.Currency).Order());
-        Assert.Equal(vm.Movers.OrderByDescending(m => Math.Abs(m.ChangePct)), vm.Movers);
-        Assert.Equal(9, vm.Movers.Count);
-        Assert.Equal(vm.Calendar.OrderBy(e => e.Time), vm.Calendar);
+        app.Ui(() =>
+        {
+            Assert.Equal(["AUD", "CAD", "CHF", "EUR", "GBP", "JPY", "NZD", "USD"], vm.Strength.Select(s => s.Currency).Order());
+            Assert.Equal(vm.Movers.OrderByDescending(m => Math.Abs(m.ChangePct)), vm.Movers);
+            Assert.Equal(9, vm.Movers.Count);
+            Assert.Equal(vm.Calendar.OrderBy(e => e.Time), vm.Calendar);
+        });
     }
 
     [Fact] // job 19
@@ -121,7 +124,7 @@ public class FeatureTests(AppFixture app)
         await app.Until(() => vm.Positions.Any(p => p.IsActive && p.FundId == fund.Id && p.AllocatedCapital == 300));
         Assert.Equal($"Invested {300:N2} in {fund.Name}", vm.StatusMessage);
 
-        var position = vm.Positions.First(p => p.IsActive && p.FundId == fund.Id);
+        var position = app.Ui(() => vm.Positions.First(p => p.IsActive && p.FundId == fund.Id));
         app.AlertAnswer = _ => true;
         await app.Ui(() => vm.WithdrawCommand.ExecuteAsync(position));
         await app.Until(() => vm.Positions.Any(p => p.Id == position.Id && p.StatusStr == "Withdrawn"));
@@ -133,16 +136,16 @@ public class FeatureTests(AppFixture app)
     {
         var vm = await TabVm<SignalMarketViewModel>("Signals");
         await app.Until(() => vm.Listings.Count == 3);
-        var listing = vm.Listings.First(l => l.DisplayName == "Crypto Swing");
+        var listing = app.Ui(() => vm.Listings.First(l => l.DisplayName == "Crypto Swing"));
 
         app.AlertAnswer = _ => false;
         await app.Ui(() => vm.SubscribeCommand.ExecuteAsync(listing));
-        Assert.DoesNotContain(vm.Subscriptions, s => s.IsActive && s.ProviderId == listing.Id);
+        app.Ui(() => Assert.DoesNotContain(vm.Subscriptions, s => s.IsActive && s.ProviderId == listing.Id));
         app.AlertAnswer = _ => true;
         await app.Ui(() => vm.SubscribeCommand.ExecuteAsync(listing));
         await app.Until(() => vm.Subscriptions.Any(s => s.IsActive && s.ProviderId == listing.Id));
 
-        var sub = vm.Subscriptions.First(s => s.IsActive && s.ProviderId == listing.Id);
+        var sub = app.Ui(() => vm.Subscriptions.First(s => s.IsActive && s.ProviderId == listing.Id));
         await app.Ui(() => vm.CancelCommand.ExecuteAsync(sub));
         await app.Until(() => vm.Subscriptions.Any(s => s.Id == sub.Id && s.Status == "Cancelled"));
 

@@ -55,12 +55,12 @@ public class SignInTests(AppFixture app)
             vm.BrokerQuery = "kingdom";
             await vm.SearchCommand.ExecuteAsync(null);
         });
-        Assert.Equal(["Atlantic Markets"], vm.Brokers.Select(b => b.Name));
+        app.Ui(() => Assert.Equal(["Atlantic Markets"], vm.Brokers.Select(b => b.Name)));
         Assert.Equal(app.Url, vm.Brokers[0].ServerUrl);
 
         vm.BrokerQuery = "no such broker";
         await app.Ui(() => vm.SearchCommand.ExecuteAsync(null));
-        Assert.Empty(vm.Brokers);
+        app.Ui(() => Assert.Empty(vm.Brokers));
         Assert.StartsWith("No brokers found", vm.ErrorMessage);
 
         Preferences.Default.Set("discovery_host", "http://127.0.0.1:9");
@@ -74,10 +74,10 @@ public class SignInTests(AppFixture app)
     {
         var vm = NewLogin(out _);
         await app.Ui(() => vm.InitializeAsync());
-        var broker = vm.Brokers.First(b => b.Name == "Pacific Trade");
+        var broker = app.Ui(() => vm.Brokers.First(b => b.Name == "Pacific Trade"));
         app.Ui(() => vm.SelectBrokerCommand.Execute(broker));
         Assert.True(vm.IsServersStep);
-        Assert.Equal([("PacificTrade-Live", "Live"), ("Pacific Trade-Demo", "Demo")], vm.Servers.Select(s => (s.Name, s.Type)));
+        app.Ui(() => Assert.Equal([("PacificTrade-Live", "Live"), ("Pacific Trade-Demo", "Demo")], vm.Servers.Select(s => (s.Name, s.Type))));
 
         app.Ui(() => vm.SelectServerCommand.Execute(vm.Servers[1]));
         Assert.True(vm.IsCredentialsStep);

@@ -17,7 +17,7 @@ public class TradingTests(AppFixture app)
 {
     private DashboardViewModel Vm => app.Dashboard;
 
-    private static int Notified(string text) => LocalNotificationCenter.Current.Shown.Count(n => n.Title.Contains(text));
+    private int Notified(string text) => app.Ui(() => LocalNotificationCenter.Current.Shown.Count(n => n.Title.Contains(text)));
 
     private async Task<Order> OpenAsync(string symbol, int type, double lots)
     {
