@@ -411,10 +411,13 @@ public async Task<Quote[]> GetQuotesAsync()
         // Revoke refresh token server-side so the account cannot use it again
         if (RefreshToken != null)
         {
-            using var http = CreateClient();
-            // Network errors are swallowed so that local sign-out always completes. The response
-            // is not checked either.
-            try { await http.PostAsJsonAsync("/api/auth/logout", new { refreshToken = RefreshToken }); }
+            // Errors in reaching the server, a base URL that is no valid address included, are
+            // swallowed so that local sign-out always completes. The response is not checked either.
+            try
+            {
+                using var http = CreateClient();
+                await http.PostAsJsonAsync("/api/auth/logout", new { refreshToken = RefreshToken });
+            }
             catch { }
         }
         AccessToken = null;

@@ -33,7 +33,7 @@ public partial class AlertsViewModel : ObservableObject
     [RelayCommand]
     public async Task RefreshAsync()
     {
-        IsLoading = true;
+        IsLoading = true; ErrorMessage = "";
         try
         {
             var rows = await _api.GetAlertsAsync();
@@ -45,6 +45,7 @@ public partial class AlertsViewModel : ObservableObject
                 foreach (var r in rows) Items.Add(r);
             });
         }
+        catch (Exception ex) { ErrorMessage = ex.Message; }
         finally { IsLoading = false; }
     }
 

@@ -288,9 +288,9 @@ public partial class ChartViewModel : ObservableObject
     }
   } catch (e) { err('addSeries: ' + e.message); return; }
 
+  const adv = (chartType === 'heikinashi' || chartType === 'renko' || chartType === 'range');
   if (bars.length > 0) {
     try {
-      const adv = (chartType === 'heikinashi' || chartType === 'renko' || chartType === 'range');
       const data = chartType === 'line'
         ? bars.map(b => ({ time: b.time, value: b.close }))
         : adv ? transformBars(bars, chartType) : bars;
@@ -319,7 +319,9 @@ public partial class ChartViewModel : ObservableObject
       last.close = price;
     }
     const cur = bars[bars.length - 1];
-    series.update(chartType === 'line' ? { time: cur.time, value: cur.close } : cur);
+    // Transformed types redraw from all bars: a tick can change or add several of their candles.
+    if (adv) series.setData(transformBars(bars, chartType));
+    else series.update(chartType === 'line' ? { time: cur.time, value: cur.close } : cur);
   };
 })();
 </script>

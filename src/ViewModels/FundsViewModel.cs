@@ -35,7 +35,7 @@ namespace MT4Platform.Mobile.ViewModels
         [RelayCommand]
         public async Task RefreshAsync()
         {
-            IsLoading = true;
+            IsLoading = true; ErrorMessage = "";
             try
             {
                 var rows = await _api.GetBalanceOpsAsync();
@@ -46,6 +46,7 @@ namespace MT4Platform.Mobile.ViewModels
                     foreach (var r in rows) Items.Add(r);
                 });
             }
+            catch (Exception ex) { ErrorMessage = ex.Message; }
             finally { IsLoading = false; }
         }
 

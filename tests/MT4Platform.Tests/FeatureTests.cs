@@ -16,6 +16,13 @@ public class FeatureTests(AppFixture app)
         return (T)(await app.TabAsync(title)).BindingContext;
     }
 
+    private static ApiService Unreachable()
+    {
+        var api = new ApiService();
+        api.SetServer("http://127.0.0.1:9");
+        return api;
+    }
+
     [Fact] // job 13
     public async Task News_ListsNewestFirst_AndRefreshReloads()
     {
@@ -43,6 +50,10 @@ public class FeatureTests(AppFixture app)
         var id = app.Ui(() => vm.Items.First(a => a.TriggerPrice == 1.05)).Id;
         await app.Ui(() => vm.DeleteCommand.ExecuteAsync(id));
         await app.Until(() => vm.Items.All(a => a.Id != id));
+
+        var offline = new AlertsViewModel(Unreachable());
+        await app.Ui(() => offline.RefreshCommand.ExecuteAsync(null));
+        Assert.True(offline.HasError);
     }
 
     [Fact] // job 15
@@ -57,6 +68,10 @@ public class FeatureTests(AppFixture app)
         vm.NewAmount = "250";
         await app.Ui(() => vm.SubmitCommand.ExecuteAsync(null));
         await app.Until(() => vm.Items.Any(o => o is { Type: "Withdrawal", Amount: 250, Status: "Pending" }));
+
+        var offline = new FundsViewModel(Unreachable());
+        await app.Ui(() => offline.RefreshCommand.ExecuteAsync(null));
+        Assert.True(offline.HasError);
     }
 
     [Fact] // job 16

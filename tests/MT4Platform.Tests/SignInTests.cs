@@ -148,6 +148,8 @@ public class SignInTests(AppFixture app)
             await app.Ui(() => later.BiometricLoginCommand.ExecuteAsync(null));
             Assert.Equal(2, signedIn?.Account.Login);
 
+            // A sign-in to a server address that is no URL fails and leaves that address in use.
+            await Assert.ThrowsAsync<UriFormatException>(() => app.Api.LoginAsync(2, "demo123", "demo server"));
             // Five minutes and more in the background, then the prompt fails.
             var window = app.Phone.Window!;
             app.Phone.Sleep();

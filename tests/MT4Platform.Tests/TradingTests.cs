@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
@@ -24,6 +25,35 @@ public class TradingTests(AppFixture app)
         var placed = await app.Api.PlaceOrderAsync(new PlaceOrderRequest { Symbol = symbol, Type = type, Lots = lots });
         await app.Until(() => Vm.OpenOrders.Any(o => o.Ticket == placed.Ticket));
         return app.Ui(() => Vm.OpenOrders.First(o => o.Ticket == placed.Ticket));
+    }
+
+    /// <summary>
+    /// Runs the chart page's script on a stand-in chart library that draws as the real one does;
+    /// gives what is drawn at load and after a tick at the last bar's close.
+    /// </summary>
+    private static (string Loaded, string Ticked) DrawAndTick(string html)
+    {
+        var js = new Jint.Engine();
+        js.Execute("""
+            var drawn = [], element = { classList: { add() {} } };
+            var document = { getElementById: () => element }, window = { addEventListener() {} };
+            function setTimeout() {}
+            var series = {
+              setData(data) { drawn = data.slice(); },
+              update(bar) {
+                const last = drawn.length - 1;
+                if (bar.time < drawn[last].time) throw new Error('Cannot update oldest data');
+                if (bar.time === drawn[last].time) drawn[last] = bar; else drawn.push(bar);
+              }
+            };
+            var LightweightCharts = { CrosshairMode: {}, createChart: () => ({
+              addCandlestickSeries: () => series, timeScale: () => ({ fitContent() {} }), applyOptions() {} }) };
+            """);
+        js.Execute(Regex.Match(html, "<script>(.*)</script>", RegexOptions.Singleline).Groups[1].Value);
+        var loaded = js.Evaluate("JSON.stringify(drawn)").ToString();
+        var last = Regex.Matches(html, @"\{time:(\d+),open:[^,]+,high:[^,]+,low:[^,]+,close:([^}]+)\}").Last();
+        js.Execute($"window.pushTick({last.Groups[2].Value}, {last.Groups[1].Value}, 60)");
+        return (loaded, js.Evaluate("JSON.stringify(drawn)").ToString());
     }
 
     [Fact] // job 7
@@ -73,6 +103,13 @@ public class TradingTests(AppFixture app)
             Assert.True(vm.IsLine);
             // A later chart, as after a restart, starts with the kept type.
             Assert.Equal("line", app.Get<ChartViewModel>().ChartType);
+
+            // A tick that changes no bar leaves the transformed candles as drawn.
+            app.Ui(() => vm.SetChartCommand.Execute("renko"));
+            await app.Until(() => Html().Contains("const chartType = \"renko\""));
+            var (loaded, ticked) = DrawAndTick(app.Ui(Html));
+            Assert.NotEqual("[]", loaded);
+            Assert.Equal(loaded, ticked);
         }
         finally { app.Ui(() => vm.SetChartCommand.Execute("candle")); }
 
