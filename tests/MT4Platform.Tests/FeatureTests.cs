@@ -51,6 +51,7 @@ public class FeatureTests(AppFixture app)
         await app.Ui(() => vm.DeleteCommand.ExecuteAsync(id));
         await app.Until(() => vm.Items.All(a => a.Id != id));
 
+        // A refresh that cannot reach the server says so.
         var offline = new AlertsViewModel(Unreachable());
         await app.Ui(() => offline.RefreshCommand.ExecuteAsync(null));
         Assert.True(offline.HasError);
@@ -69,6 +70,7 @@ public class FeatureTests(AppFixture app)
         await app.Ui(() => vm.SubmitCommand.ExecuteAsync(null));
         await app.Until(() => vm.Items.Any(o => o is { Type: "Withdrawal", Amount: 250, Status: "Pending" }));
 
+        // A refresh that cannot reach the server says so.
         var offline = new FundsViewModel(Unreachable());
         await app.Ui(() => offline.RefreshCommand.ExecuteAsync(null));
         Assert.True(offline.HasError);
