@@ -83,7 +83,6 @@ public partial class App : Application
 
         try
         {
-            var fp = new Plugin.Fingerprint.CrossFingerprint();
             var request = new Plugin.Fingerprint.Abstractions.AuthenticationRequestConfiguration(
                 "MT4 Platform", "Verify your identity to continue");
 
