@@ -232,7 +232,7 @@ public partial class ChartViewModel : ObservableObject
     return;
   }
 
-  // Advanced chart-type transforms (#211) — mirrors the web terminal.
+  // Advanced chart-type transforms — mirrors the web terminal.
   function heikinAshi(bars){var out=[],po=0,pc=0;for(var i=0;i<bars.length;i++){var b=bars[i];var c=(b.open+b.high+b.low+b.close)/4;var o=i===0?(b.open+b.close)/2:(po+pc)/2;out.push({time:b.time,open:o,high:Math.max(b.high,o,c),low:Math.min(b.low,o,c),close:c});po=o;pc=c;}return out;}
   function atrV(bars,p){if(bars.length<2)return 0;var s=0,n=0;for(var i=Math.max(1,bars.length-p);i<bars.length;i++){var tr=Math.max(bars[i].high-bars[i].low,Math.abs(bars[i].high-bars[i-1].close),Math.abs(bars[i].low-bars[i-1].close));s+=tr;n++;}return n?s/n:0;}
   function renko(bars,brick){if(brick<=0||!bars.length)return[];var out=[],last=0;function push(t,o,c){var time=Math.max(Math.floor(t),last+1);last=time;out.push({time:time,open:o,high:Math.max(o,c),low:Math.min(o,c),close:c});}var base=bars[0].close;for(var i=0;i<bars.length;i++){var b=bars[i];while(b.close-base>=brick){push(b.time,base,base+brick);base+=brick;}while(b.close-base<=-brick){push(b.time,base,base-brick);base-=brick;}}return out;}
